@@ -59,7 +59,7 @@ namespace Siemens.Simatic.Simulation.Runtime
         {
             Array.Copy(data, 0, imagen, offset, data.Length);
             //ciclo del programa simulado: entradas -> salidas
-            if (salidas != null) Array.Copy(imagen, salidas.imagen, imagen.Length);
+            if (salidas != null) salidas.WriteBytes(offset, data);
         }
     }
 }
