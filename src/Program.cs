@@ -17,12 +17,12 @@ namespace PuenteS7Sim
         const string ARCHIVO_API = "Siemens.Simatic.Simulation.Runtime.Api.x64.dll";
 
         //Comandos del protocolo del puente
-        const byte CMD_CONECTAR     = 1;   //[texto nombre] -> [byte estado][texto info]
         /// <summary>
         /// All text fields are BinaryWriter strings: UTF-8 with a 7-bit encoded length prefix.
         /// Every reply starts with a status byte, 1 for success or 0 for failure, and on failure a
         /// text message follows.
         /// </summary>
+        const byte CMD_CONECTAR     = 1;   //[texto nombre] -> [byte estado][texto info]
         const byte CMD_INTERCAMBIO  = 2;   //[u16 offE][u16 largoE][bytes][u16 offS][u16 largoS] -> [bytes]
         const byte CMD_ESTADO       = 3;   //[] -> [texto estado]
 
